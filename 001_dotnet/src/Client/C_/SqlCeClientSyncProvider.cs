@@ -4113,6 +4113,126 @@ namespace Microsoft.Synchronization.Data.SqlServerCe
         private static readonly object EventSelectingChanges = new object();
         private static readonly object EventCreatingSchema = new object();
         private static readonly object EventSchemaCreated = new object();
+
+        /// <summary>
+        /// Raised for each row applied and each kind of change enumerated.
+        /// </summary>
+        public event EventHandler<SyncProgressEventArgs> SyncProgress
+        {
+            add
+            {
+                Events.AddHandler(EventSyncProgress, value);
+            }
+            remove
+            {
+                Events.RemoveHandler(EventSyncProgress, value);
+            }
+        }
+
+        /// <summary>
+        /// Raised for a server change that failed or conflicts; the handler sets the action.
+        /// </summary>
+        public event EventHandler<ApplyChangeFailedEventArgs> ApplyChangeFailed
+        {
+            add
+            {
+                Events.AddHandler(EventApplyChangeFailed, value);
+            }
+            remove
+            {
+                Events.RemoveHandler(EventApplyChangeFailed, value);
+            }
+        }
+
+        /// <summary>
+        /// Raised before the server changes are applied.
+        /// </summary>
+        public event EventHandler<ApplyingChangesEventArgs> ApplyingChanges
+        {
+            add
+            {
+                Events.AddHandler(EventApplyingChanges, value);
+            }
+            remove
+            {
+                Events.RemoveHandler(EventApplyingChanges, value);
+            }
+        }
+
+        /// <summary>
+        /// Raised after the server changes are applied.
+        /// </summary>
+        public event EventHandler<ChangesAppliedEventArgs> ChangesApplied
+        {
+            add
+            {
+                Events.AddHandler(EventChangesApplied, value);
+            }
+            remove
+            {
+                Events.RemoveHandler(EventChangesApplied, value);
+            }
+        }
+
+        /// <summary>
+        /// Raised before the client changes are enumerated.
+        /// </summary>
+        public event EventHandler<SelectingChangesEventArgs> SelectingChanges
+        {
+            add
+            {
+                Events.AddHandler(EventSelectingChanges, value);
+            }
+            remove
+            {
+                Events.RemoveHandler(EventSelectingChanges, value);
+            }
+        }
+
+        /// <summary>
+        /// Raised after the client changes are enumerated.
+        /// </summary>
+        public event EventHandler<ChangesSelectedEventArgs> ChangesSelected
+        {
+            add
+            {
+                Events.AddHandler(EventChangesSelected, value);
+            }
+            remove
+            {
+                Events.RemoveHandler(EventChangesSelected, value);
+            }
+        }
+
+        /// <summary>
+        /// Raised before a table is created.
+        /// </summary>
+        public event EventHandler<CreatingSchemaEventArgs> CreatingSchema
+        {
+            add
+            {
+                Events.AddHandler(EventCreatingSchema, value);
+            }
+            remove
+            {
+                Events.RemoveHandler(EventCreatingSchema, value);
+            }
+        }
+
+        /// <summary>
+        /// Raised after a table is created.
+        /// </summary>
+        public event EventHandler<SchemaCreatedEventArgs> SchemaCreated
+        {
+            add
+            {
+                Events.AddHandler(EventSchemaCreated, value);
+            }
+            remove
+            {
+                Events.RemoveHandler(EventSchemaCreated, value);
+            }
+        }
         #endregion
 
         /// <summary>

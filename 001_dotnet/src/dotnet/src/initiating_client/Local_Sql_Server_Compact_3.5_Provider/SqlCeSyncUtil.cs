@@ -297,7 +297,7 @@ namespace Microsoft.Synchronization.Data.SqlServerCe
                 registryRoot = SqlCeUtil.RegistryOpenProductRootKey(Registry.CurrentUser, true);
                 if (registryRoot != null)
                 {
-                    registryRoot.SetValue("MachineID", machineId = Guid.NewGuid(), RegistryValueKind.String);
+                    registryRoot.SetValue("MachineID", (machineId = Guid.NewGuid()).ToString(), RegistryValueKind.String);
                 }
             }
             else
