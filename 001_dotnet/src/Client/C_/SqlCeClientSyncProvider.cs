@@ -1839,6 +1839,7 @@ namespace Microsoft.Synchronization.Data.SqlServerCe
                             if (null == syncConflict)
                             {
                                 ++tableProgress.ChangesApplied;
+                                applyAction = ApplyAction.Continue;     // a forced write that succeeded does not stop the apply
                                 break;
                             }
 
