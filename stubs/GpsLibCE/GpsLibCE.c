@@ -817,6 +817,10 @@ void NmeaParser_SetGpsDatum(int h, short v)
     {
         set_err(o, 21, "datum %d is not supported: 0 (WGS 84) only", v);
     }
+    else if (o)
+    {
+        o->u.parser.datum = v;
+    }
 }
 
 /* the latest data of one kind, waiting up to timeout ms for it to come; 0 when none came */

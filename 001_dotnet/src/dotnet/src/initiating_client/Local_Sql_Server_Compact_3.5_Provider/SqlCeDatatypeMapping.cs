@@ -38,7 +38,8 @@ namespace Microsoft.Synchronization.Data.SqlServerCe
 
         /// <summary>
         /// The column definition of a schema column for CREATE TABLE: name, type and nullability.
-        /// A string or binary column longer than nvarchar(4000) or varbinary(8000) allow is ntext or image.
+        /// A decimal is numeric(28, 8); a string or binary column longer than nvarchar(4000) or
+        /// varbinary(8000) allow, or of no set length, is ntext or image.
         /// </summary>
         public string GetColumnDefinition(SyncSchema syncSchema, string tableName, string columnName)
         {
