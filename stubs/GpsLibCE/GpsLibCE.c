@@ -44,7 +44,7 @@
 #define EV_QUALITY 8
 #define EV_COMSTATUS 9
 
-#define MAXOBJ 16384
+#define MAXOBJ 16384    /* the handles table's first size; it doubles when full */
 #define MAXSATS 32
 #define MAXFIELDS 40
 #define MAXLINE 256
@@ -103,22 +103,38 @@ typedef struct
 /* what one parse leaves for the caller: an error, and the events to deliver once the parser is unlocked */
 typedef struct { short errnum; char errmsg[160]; int count, ev[8], handle[8]; } outcome_t;
 
-static obj_t *g_objs[MAXOBJ];
-static int g_next = 1;
+static obj_t **g_objs;
+static int g_size, g_next = 1;
 static pthread_mutex_t g_lock = PTHREAD_MUTEX_INITIALIZER;
 
 static int new_obj(int type)
 {
     int h = 0;
     pthread_mutex_lock(&g_lock);
-    for (int i = 0; i < MAXOBJ - 1 && !h; i++, g_next = g_next % (MAXOBJ - 1) + 1)
+    for (int i = 0; i < g_size - 1 && !h; i++, g_next = g_next % (g_size - 1) + 1)
     {
         if (!g_objs[g_next])
         {
             h = g_next;
-            g_objs[h] = calloc(1, sizeof(obj_t));
-            g_objs[h]->type = type;
         }
+    }
+    if (!h)
+    {
+        /* every handle is taken: the table grows, and the object gets the first new handle */
+        int size = g_size ? 2 * g_size : MAXOBJ;
+        obj_t **objs = realloc(g_objs, size * sizeof *objs);
+        if (objs)
+        {
+            memset(objs + g_size, 0, (size - g_size) * sizeof *objs);
+            h = g_size ? g_size : 1;
+            g_objs = objs;
+            g_size = size;
+        }
+    }
+    if (h)
+    {
+        g_objs[h] = calloc(1, sizeof(obj_t));
+        g_objs[h]->type = type;
     }
     pthread_mutex_unlock(&g_lock);
     return h;
@@ -126,7 +142,10 @@ static int new_obj(int type)
 
 static obj_t *get(int h, int type)
 {
-    obj_t *o = (h > 0 && h < MAXOBJ) ? g_objs[h] : NULL;
+    obj_t *o;
+    pthread_mutex_lock(&g_lock);
+    o = (h > 0 && h < g_size) ? g_objs[h] : NULL;
+    pthread_mutex_unlock(&g_lock);
     return (o && (type == T_ANY || o->type == type)) ? o : NULL;
 }
 
@@ -194,7 +213,7 @@ static int new_copy(int type, const void *data, size_t size)
     int h = new_obj(type);
     if (h)
     {
-        memcpy(&g_objs[h]->u, data, size);
+        memcpy(&get(h, type)->u, data, size);
     }
     return h;
 }
@@ -421,7 +440,7 @@ static short get_string(int h, int lon, void **str, short frm)
 {
     obj_t *o = use(h, T_POSITION);
     short deg, min;
-    double sec;
+    double sec, minutes;
     void *hemi;
     char s[64], hemisphere;
     if (!o)
@@ -435,11 +454,15 @@ static short get_string(int h, int lon, void **str, short frm)
     case 0:
         snprintf(s, sizeof s, "%.6f", lon ? o->u.pos.lon : o->u.pos.lat);
         break;
+    /* rounded as printed, minutes or seconds of 60 carry into the minutes and degrees */
     case 1:
-        snprintf(s, sizeof s, "%d %07.4f %c", deg, min + sec / 60, hemisphere);
+        minutes = round((min + sec / 60) * 10000) / 10000;
+        snprintf(s, sizeof s, "%d %07.4f %c", deg + (minutes >= 60), minutes >= 60 ? minutes - 60 : minutes, hemisphere);
         break;
     case 2:
-        snprintf(s, sizeof s, "%d %02d %05.2f %c", deg, min, sec, hemisphere);
+        sec = round(sec * 100) / 100;
+        min += sec >= 60;
+        snprintf(s, sizeof s, "%d %02d %05.2f %c", deg + (min >= 60), min >= 60 ? min - 60 : min, sec >= 60 ? sec - 60 : sec, hemisphere);
         break;
     default:
         set_err(o, 24, "string format %d is not supported: 0, 1 or 2", frm);
@@ -601,7 +624,7 @@ int NmeaParser_New(void)
     int h = new_obj(T_PARSER);
     if (h)
     {
-        parser_t *p = &g_objs[h]->u.parser;
+        parser_t *p = &get(h, T_PARSER)->u.parser;
         pthread_mutex_init(&p->mu, NULL);
         pthread_cond_init(&p->changed, NULL);
         p->fd = -1;
@@ -841,6 +864,11 @@ static int latest(int h, int timeout, int kind, int fixtype)
     {
         until.tv_sec++;
         until.tv_nsec -= 1000000000L;
+    }
+    else if (until.tv_nsec < 0)
+    {
+        until.tv_sec--;
+        until.tv_nsec += 1000000000L;
     }
     pthread_mutex_lock(&p->mu);
     for (;;)

@@ -21,7 +21,13 @@ namespace System.Data.SqlServerCe
 
         private static readonly Regex RowGuidColumn = new Regex(@"(?<!/\*)\bROWGUIDCOL\b", RegexOptions.IgnoreCase);
 
+        // the text columns of CREATE TABLE and ALTER TABLE, which SQL Server Compact compares without regard to case
+        private static readonly Regex TextColumn = new Regex(@"(?<=^\s*(?:CREATE|ALTER)\s+TABLE\b.*[\w\]""]\s+)(?:nchar|nvarchar|ntext)\b(?:\s*\(\s*\d+\s*\))?",
+            RegexOptions.IgnoreCase | RegexOptions.Singleline);
+
         private readonly SqliteCommand m_sqlite = new SqliteCommand();
+
+        private DbDataReader m_reader;
 
         public SqlCeCommand()
         {
@@ -120,7 +126,7 @@ namespace System.Data.SqlServerCe
 
         protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
         {
-            return Run(command => command.ExecuteReader(behavior));
+            return m_reader = Run(command => command.ExecuteReader(behavior));
         }
 
         protected override void Dispose(bool disposing)
@@ -139,23 +145,32 @@ namespace System.Data.SqlServerCe
 
         /// <summary>
         /// Runs the statement on SQLite, in the connection's transaction, with the INFORMATION_SCHEMA
-        /// views filled when it reads them.
+        /// views filled when it reads them. While a reader that the command opened is still open, the
+        /// statement runs on a copy of the command, as SQLite does not run a command twice at once.
         /// </summary>
         private T Run<T>(Func<SqliteCommand, T> run)
         {
-            m_sqlite.Connection = Connection.Sqlite;
-            m_sqlite.CommandText = RowGuidColumn.Replace(CommandText, "/*ROWGUIDCOL*/");
+            SqliteCommand command = null != m_reader && !m_reader.IsClosed ? (SqliteCommand)m_sqlite.Clone() : m_sqlite;
+            command.Connection = Connection.Sqlite;
+            command.CommandText = TextColumn.Replace(RowGuidColumn.Replace(CommandText, "/*ROWGUIDCOL*/"), "$0 COLLATE NOCASE");
             try
             {
                 if (0 <= CommandText.IndexOf("INFORMATION_SCHEMA", StringComparison.OrdinalIgnoreCase))
                 {
                     Connection.FillInformationSchema();
                 }
-                return run(m_sqlite);
+                return run(command);
             }
             catch (SqliteException e)
             {
                 throw new SqlCeException(e.Message, e);
+            }
+            finally
+            {
+                if (m_sqlite != command)
+                {
+                    command.Dispose();
+                }
             }
         }
     }

@@ -1,9 +1,9 @@
 // Stand-in for SQL Server Compact (System.Data.SqlServerCe), the maker's engine, which is not served and
 // runs on Windows only: the members that the client sync provider calls, written from its calls, with the
 // SQL work handed on to SQLite through Mono.Data.Sqlite. What SQLite does not take as the provider writes
-// it, this stand-in supplies: the INFORMATION_SCHEMA views, ALTER TABLE ... ADD/DROP CONSTRAINT (recorded
-// in __sysConstraints so that the views show them, not enforced), the ROWGUIDCOL column property and the
-// change tracking (SqlCeChangeTracking).
+// it, this stand-in supplies: text columns that compare without regard to case, the INFORMATION_SCHEMA
+// views, ALTER TABLE ... ADD/DROP CONSTRAINT (recorded in __sysConstraints so that the views show them,
+// not enforced), the ROWGUIDCOL column property and the change tracking (SqlCeChangeTracking).
 using System.Collections.Generic;
 using System.Data.Common;
 using System.IO;

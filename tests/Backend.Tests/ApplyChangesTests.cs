@@ -122,6 +122,26 @@ namespace Backend.Tests
                 Assert.Equal(new[] { "1|server 1", "3|server 3", "5|server 5" }, Query(provider, "SELECT id, name FROM Orders ORDER BY id"));
                 // the client's delete of row 3 is undone with its tombstone
                 Assert.Equal(new[] { "0" }, Query(provider, "SELECT count(*) FROM __sysOCSDeletedRows"));
+
+                // and so in a table tracked by its rowguid
+                Guid rowGuid = Guid.NewGuid();
+                Execute(provider, "CREATE TABLE Docs (id int NOT NULL PRIMARY KEY, rg uniqueidentifier ROWGUIDCOL NOT NULL, title nvarchar(20))");
+                SyncTable docs = new SyncTable("Docs");
+                docs.CreationOption = TableCreationOption.TableNotModified;
+                provider.CreateSchema(docs, null);
+                Execute(provider, "INSERT INTO Docs (id, rg, title) VALUES (1, X'" + BitConverter.ToString(rowGuid.ToByteArray()).Replace("-", "") + "', 'doc')");
+                provider.AcceptChanges("Docs");
+                Execute(provider, "DELETE FROM Docs");
+                DataSet serverDocs = new DataSet();
+                DataTable table = serverDocs.Tables.Add("Docs");
+                table.Columns.Add("id", typeof(int));
+                table.Columns.Add("rg", typeof(Guid));
+                table.Columns.Add("title", typeof(string));
+                table.Rows.Add(1, rowGuid, "doc").AcceptChanges();
+                table.Rows[0]["title"] = "server doc";
+                provider.ApplyChanges("Docs", serverDocs, new SyncAnchor(new byte[] { 2 }));
+                Assert.Equal(new[] { "1|server doc" }, Query(provider, "SELECT id, title FROM Docs"));
+                Assert.Empty(ChangeTrackingTests.Changes(provider.GetChanges("Docs"), "Docs"));
             }
         }
 

@@ -41,9 +41,10 @@ namespace Backend.Tests
                 provider.SetTableSentAnchor("Orders", first.NewAnchor);
                 Execute(provider, "UPDATE Orders SET amount = 2 WHERE id = 1", "DELETE FROM Orders WHERE id = 2",
                                   "INSERT INTO Orders (id, name) VALUES (4, 'four')", "UPDATE Orders SET name = 'FOUR' WHERE id = 4");
-                SyncContext second = provider.GetChanges(new[] { "Orders" });
-                Assert.Equal(new[] { "Added:4|FOUR||", "Modified:1|ONE|2|01/02/2020 03:04:05", "Deleted:2|||" }, Changes(second, "Orders"));
-                SyncTableProgress progress = second.GroupProgress.FindTableProgress("Orders");
+                // the table's name in another case names the same table
+                SyncContext second = provider.GetChanges(new[] { "orders" });
+                Assert.Equal(new[] { "Added:4|FOUR||", "Modified:1|ONE|2|01/02/2020 03:04:05", "Deleted:2|||" }, Changes(second, "orders"));
+                SyncTableProgress progress = second.GroupProgress.FindTableProgress("orders");
                 Assert.Equal("1 1", progress.Inserts + " " + progress.Deletes);
 
                 SyncGroupMetadata group = new SyncGroupMetadata();

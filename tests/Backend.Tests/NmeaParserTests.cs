@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Threading.Tasks;
 using GpsToolsNETcf;
 using Xunit;
 
@@ -60,6 +62,20 @@ namespace Backend.Tests
                 "GPVTG/8/054.7/" + Vtg,
                 "move 5.5 10.19 54.7 -3.1",
             }, seen);
+
+            // a long run whose objects are all kept undisposed: the events go on
+            List<object> kept = new List<object>();
+            using (NmeaParser parser = new NmeaParser())
+            {
+                parser.Generic += s => kept.Add(s);
+                parser.OnGpsFix += fix => kept.Add(fix);
+                for (int i = 0; i < 10000; i++)
+                {
+                    parser.Parse(Gga);
+                }
+                Assert.Equal(20000, kept.Count);
+                Assert.NotNull(parser.GetGpsFix(0, 0));
+            }
         }
 
         [Fact]
@@ -86,6 +102,16 @@ namespace Backend.Tests
                 int events = 0;
                 parser.Generic += s => events++;
                 parser.NoEvents = true;
+                // a negative timeout answers at once, in any millisecond of a second
+                Stopwatch watch = Stopwatch.StartNew();
+                Assert.True(Task.Run(() =>
+                {
+                    while (watch.ElapsedMilliseconds < 1100)
+                    {
+                        Assert.Null(parser.GetGpsFix(-1, 1));
+                        Assert.Null(parser.GetQuality(-999));
+                    }
+                }).Wait(5000));
                 Assert.Null(parser.GetGpsFix(50, 0));
                 Assert.Null(parser.GetSatellites(0));
                 Assert.Null(parser.GetMovement(0));

@@ -45,6 +45,10 @@ namespace Backend.Tests
                 p.SetLongitudeDMS(11, 31, 0, "W");
                 Assert.Equal(45, p.Latitude, 12);
                 Assert.Equal(-11.516666667, p.Longitude, 9);
+
+                // rounded as printed, 60 seconds and minutes carry over
+                p.Latitude = 10.9999999;
+                Assert.Equal(new[] { "11 00.0000 N", "11 00 00.00 N" }, new[] { p.LatitudeString(1), p.LatitudeString(2) });
             }
         }
 

@@ -125,6 +125,17 @@ namespace Backend.Tests
                 Assert.Equal(set, provider.ClientId);
                 Assert.Equal(new[] { set + "|" + Guid.Empty }, Query(provider, "SELECT ClientId, MachineId FROM __sysSyncSubscriptions"));
             }
+            // a subscription stored for another machine gets a new id, kept for the next read
+            using (SqlCeClientSyncProvider provider = NewProvider())
+            {
+                clientId = provider.ClientId;
+                Assert.NotEqual(Guid.Empty, clientId);
+                Assert.NotEqual(set, clientId);
+            }
+            using (SqlCeClientSyncProvider provider = NewProvider())
+            {
+                Assert.Equal(clientId, provider.ClientId);
+            }
         }
 
         [Fact]
@@ -146,6 +157,7 @@ namespace Backend.Tests
             using (SqlCeClientSyncProvider provider = NewProvider())
             {
                 Assert.Equal(sent.Anchor, provider.GetTableSentAnchor("[Orders]").Anchor);
+                Assert.Equal(sent.Anchor, provider.GetTableSentAnchor("orders").Anchor);
                 Assert.Equal(received.Anchor, provider.GetTableReceivedAnchor("Orders").Anchor);
             }
         }

@@ -3224,7 +3224,8 @@ namespace Microsoft.Synchronization.Data.SqlServerCe
                 sizeOfBlob += tempBytes.Length;
             }
 
-            return rowpkblob;
+            // a rowguid-tracked row is keyed by the 16 bytes of its rowguid alone
+            return _fRowGuidTracking ? (byte[])keyValueList[2] : rowpkblob;
         }
 
         private static SortedList<string, string> GetUniqueKeys(DataTable table)
