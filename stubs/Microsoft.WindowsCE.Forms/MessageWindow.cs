@@ -19,7 +19,7 @@ namespace Microsoft.WindowsCE.Forms
     /// <summary>
     /// Receives the messages sent to its Hwnd in WndProc.
     /// </summary>
-    public class MessageWindow
+    public class MessageWindow : IDisposable
     {
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         private delegate void SendMessageProc(int msg, IntPtr wParam, IntPtr lParam);
@@ -34,6 +34,14 @@ namespace Microsoft.WindowsCE.Forms
         }
 
         public IntPtr Hwnd { get; private set; }
+
+        /// <summary>
+        /// Destroys the window: its Hwnd is zero from then on.
+        /// </summary>
+        public void Dispose()
+        {
+            Hwnd = IntPtr.Zero;
+        }
 
         protected virtual void WndProc(ref Message m)
         {

@@ -180,13 +180,14 @@ namespace System.Data.SqlServerCe
                 case "numeric":
                 case "money":
                 {
-                    int[] bits = decimal.GetBits(Convert.ToDecimal(value, CultureInfo.InvariantCulture));
-                    byte[] bytes = new byte["money" == dataType ? 8 : 19];
-                    if (8 == bytes.Length)
+                    decimal number = Convert.ToDecimal(value, CultureInfo.InvariantCulture);
+                    if ("money" == dataType)
                     {
-                        Buffer.BlockCopy(bits, 0, bytes, 0, 8);
-                        return bytes;
+                        // a 64-bit two's-complement count of ten-thousandths
+                        return BitConverter.GetBytes(decimal.ToInt64(number * 10000));
                     }
+                    int[] bits = decimal.GetBits(number);
+                    byte[] bytes = new byte[19];
                     bytes[1] = (byte)(bits[3] >> 16);
                     bytes[2] = (byte)(0 <= bits[3] ? 1 : 0);
                     Buffer.BlockCopy(bits, 0, bytes, 3, 12);

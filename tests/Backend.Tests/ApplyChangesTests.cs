@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using System.Threading.Tasks;
 using Microsoft.Synchronization.Data;
 using Microsoft.Synchronization.Data.SqlServerCe;
 using Xunit;
@@ -69,7 +70,7 @@ namespace Backend.Tests
                 Execute(provider, "INSERT INTO Orders (id, name) VALUES (1, 'one')", "INSERT INTO Orders (id, name) VALUES (3, 'three')");
                 provider.AcceptChanges("Orders");
                 List<string> events = new List<string>();
-                provider.ApplyingChanges += (s, e) => events.Add("applying " + e.DataSet.Tables["Orders"].Rows.Count);
+                provider.ApplyingChanges += (s, e) => events.Add("applying " + e.DataSet.Tables[0].Rows.Count);
                 provider.ChangesApplied += (s, e) => events.Add("applied");
                 provider.SyncProgress += (s, e) => events.Add(e.SyncStage.ToString());
 
@@ -86,6 +87,26 @@ namespace Backend.Tests
                 Assert.Equal(new[] { "1|server 1", "10|server 10", "11|server 11" }, Query(provider, "SELECT id, name FROM Orders ORDER BY id"));
                 Assert.Equal(new byte[] { 10 }, provider.GetTableReceivedAnchor("Orders").Anchor);
                 Assert.Empty(ChangeTrackingTests.Changes(provider.GetChanges("Orders"), "Orders"));
+
+                // a column named like the system columns, but for its underscores, is applied too
+                Execute(provider, "CREATE TABLE Flags (id int NOT NULL PRIMARY KEY, IsSystem bit)");
+                DataSet flags = new DataSet();
+                flags.Tables.Add("Flags").Columns.Add("id", typeof(int));
+                flags.Tables[0].Columns.Add("IsSystem", typeof(bool));
+                flags.Tables[0].Rows.Add(1, true);
+                provider.ApplyChanges("Flags", flags, new SyncAnchor(new byte[] { 11 }));
+                Assert.Equal(new[] { "1|True" }, Query(provider, "SELECT id, IsSystem FROM Flags"));
+
+                // another provider's apply on the same database waits for this one's session to end
+                using (SqlCeClientSyncProvider other = NewProvider())
+                {
+                    provider.BeginTransaction(new SyncSession());
+                    Task<SyncContext> waiting = Task.Run(() => other.ApplyChanges("Orders", ServerChanges(new[] { 12 }, new object[0][], new int[0]),
+                        new SyncAnchor(new byte[] { 12 })));
+                    Assert.False(waiting.Wait(500));
+                    provider.EndTransaction(true, new SyncSession());
+                    Assert.Equal("applied 1, failed 0: ", Outcome(waiting.Result));
+                }
             }
         }
 
@@ -123,15 +144,18 @@ namespace Backend.Tests
                 // the client's delete of row 3 is undone with its tombstone
                 Assert.Equal(new[] { "0" }, Query(provider, "SELECT count(*) FROM __sysOCSDeletedRows"));
 
-                // and so in a table tracked by its rowguid
+                // and so in a table tracked by its rowguid, and in one keyed by money
                 Guid rowGuid = Guid.NewGuid();
-                Execute(provider, "CREATE TABLE Docs (id int NOT NULL PRIMARY KEY, rg uniqueidentifier ROWGUIDCOL NOT NULL, title nvarchar(20))");
+                Execute(provider, "CREATE TABLE Docs (id int NOT NULL PRIMARY KEY, rg uniqueidentifier ROWGUIDCOL NOT NULL, title nvarchar(20))",
+                                  "CREATE TABLE Prices (price money NOT NULL PRIMARY KEY, label nvarchar(20))");
                 SyncTable docs = new SyncTable("Docs");
                 docs.CreationOption = TableCreationOption.TableNotModified;
                 provider.CreateSchema(docs, null);
-                Execute(provider, "INSERT INTO Docs (id, rg, title) VALUES (1, X'" + BitConverter.ToString(rowGuid.ToByteArray()).Replace("-", "") + "', 'doc')");
-                provider.AcceptChanges("Docs");
-                Execute(provider, "DELETE FROM Docs");
+                provider.GetChanges("Prices");    // tracks the table
+                Execute(provider, "INSERT INTO Docs (id, rg, title) VALUES (1, X'" + BitConverter.ToString(rowGuid.ToByteArray()).Replace("-", "") + "', 'doc')",
+                                  "INSERT INTO Prices (price, label) VALUES (-3.25, 'refund')");
+                provider.AcceptChanges(new[] { "Docs", "Prices" });
+                Execute(provider, "DELETE FROM Docs", "DELETE FROM Prices");
                 DataSet serverDocs = new DataSet();
                 DataTable table = serverDocs.Tables.Add("Docs");
                 table.Columns.Add("id", typeof(int));
@@ -139,9 +163,17 @@ namespace Backend.Tests
                 table.Columns.Add("title", typeof(string));
                 table.Rows.Add(1, rowGuid, "doc").AcceptChanges();
                 table.Rows[0]["title"] = "server doc";
-                provider.ApplyChanges("Docs", serverDocs, new SyncAnchor(new byte[] { 2 }));
+                table = serverDocs.Tables.Add("Prices");
+                table.Columns.Add("price", typeof(decimal));
+                table.Columns.Add("label", typeof(string));
+                table.Rows.Add(-3.25m, "refund").AcceptChanges();
+                table.Rows[0]["label"] = "server refund";
+                provider.ApplyChanges(new[] { "Docs", "Prices" }, serverDocs, new SyncAnchor(new byte[] { 2 }));
                 Assert.Equal(new[] { "1|server doc" }, Query(provider, "SELECT id, title FROM Docs"));
-                Assert.Empty(ChangeTrackingTests.Changes(provider.GetChanges("Docs"), "Docs"));
+                Assert.Equal(new[] { "-3.25|server refund" }, Query(provider, "SELECT price, label FROM Prices"));
+                SyncContext left = provider.GetChanges(new[] { "Docs", "Prices" });
+                Assert.Empty(ChangeTrackingTests.Changes(left, "Docs"));
+                Assert.Empty(ChangeTrackingTests.Changes(left, "Prices"));
             }
         }
 

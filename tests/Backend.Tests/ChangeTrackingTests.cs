@@ -81,19 +81,22 @@ namespace Backend.Tests
             {
                 CreateTables(provider, "Orders", "Lines");
                 Execute(provider, "CREATE TABLE Visits (who nvarchar(20) NOT NULL, at datetime NOT NULL, flag bit NOT NULL, n int, PRIMARY KEY (who, at, flag))",
-                                  "CREATE TABLE Docs (rg uniqueidentifier ROWGUIDCOL NOT NULL, title nvarchar(20))");
-                provider.GetChanges(new[] { "Visits", "Docs" });    // tracks the two tables
+                                  "CREATE TABLE Docs (rg uniqueidentifier ROWGUIDCOL NOT NULL, title nvarchar(20))",
+                                  "CREATE TABLE Prices (price money NOT NULL PRIMARY KEY, label nvarchar(20))");
+                provider.GetChanges(new[] { "Visits", "Docs", "Prices" });    // tracks the three tables
                 Execute(provider, "INSERT INTO Lines (orderId, line, qty) VALUES (7, 2, 10)",
                                   "INSERT INTO Visits (who, at, flag, n) VALUES ('ann', '2021-05-06 07:08:09.123', 1, 1)",
-                                  "INSERT INTO Docs (rg, title) VALUES (X'" + BitConverter.ToString(rowGuid.ToByteArray()).Replace("-", "") + "', 'doc')");
-                provider.AcceptChanges(new[] { "Lines", "Visits", "Docs" });
-                Execute(provider, "DELETE FROM Lines", "DELETE FROM Visits", "DELETE FROM Docs");
+                                  "INSERT INTO Docs (rg, title) VALUES (X'" + BitConverter.ToString(rowGuid.ToByteArray()).Replace("-", "") + "', 'doc')",
+                                  "INSERT INTO Prices (price, label) VALUES (-3.25, 'refund')");
+                provider.AcceptChanges(new[] { "Lines", "Visits", "Docs", "Prices" });
+                Execute(provider, "DELETE FROM Lines", "DELETE FROM Visits", "DELETE FROM Docs", "DELETE FROM Prices");
 
-                SyncContext changes = provider.GetChanges(new[] { "Lines", "Visits", "Docs" });
+                SyncContext changes = provider.GetChanges(new[] { "Lines", "Visits", "Docs", "Prices" });
                 Assert.Equal(new[] { "Deleted:7|2|" }, Changes(changes, "Lines"));
                 Assert.Equal(new[] { "Deleted:ann|05/06/2021 07:08:09|True|" }, Changes(changes, "Visits"));
                 Assert.Equal(123, ((DateTime)changes.DataSet.Tables["Visits"].Rows[0]["at", DataRowVersion.Original]).Millisecond);
                 Assert.Equal(new[] { "Deleted:" + rowGuid + "|" }, Changes(changes, "Docs"));
+                Assert.Equal(new[] { "Deleted:-3.2500|" }, Changes(changes, "Prices"));
             }
         }
 

@@ -68,6 +68,8 @@ namespace GpsToolsNETcf
                 m_handle = 0;
                 if (disposing)
                 {
+                    m_cbwin.Dispose();
+                    m_cbwin = null;
                     m_error = null;
                 }
             }

@@ -2397,6 +2397,8 @@ namespace Microsoft.Synchronization.Data.SqlServerCe
                     cmd = CreateTransactionCommand();
                     cmd.CommandText = commandText.ToString();
                     cmd.ExecuteNonQuery();
+                    cmd.Dispose();
+                    cmd = null;
                 }
             }
             finally
@@ -2441,6 +2443,8 @@ namespace Microsoft.Synchronization.Data.SqlServerCe
                     cmd = CreateTransactionCommand();
                     cmd.CommandText = commandText.ToString();
                     cmd.ExecuteNonQuery();
+                    cmd.Dispose();
+                    cmd = null;
                 }
             }
             finally
@@ -3677,6 +3681,7 @@ namespace Microsoft.Synchronization.Data.SqlServerCe
                             selCmd.Parameters[columnParameter].Value = DBNull.Value;
                         }
 
+                        adapter.Dispose();
                         adapter = new SqlCeDataAdapter(selCmd);
                         adapter.Fill(keysOnlyTable);
 

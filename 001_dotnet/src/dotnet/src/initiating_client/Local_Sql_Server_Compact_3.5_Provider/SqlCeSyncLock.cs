@@ -31,7 +31,7 @@ namespace Microsoft.Synchronization.Data.SqlServerCe
                 return isLocked;
             }
             
-            _mutex = new Mutex(true);
+            _mutex = new Mutex(false, _mutexName);
             if (_mutex == null)
             {
                 isLocked = false;

@@ -45,7 +45,7 @@ namespace Microsoft.Synchronization.Data.SqlServerCe
                 cmdUtil.CommandText = " SELECT COLUMN_NAME, DATA_TYPE, CHARACTER_MAXIMUM_LENGTH," + 
                                        " COLUMN_DEFAULT, NUMERIC_PRECISION, NUMERIC_SCALE " + 
                                        " FROM INFORMATION_SCHEMA.COLUMNS " +
-                                       " WHERE COLUMN_NAME NOT LIKE '__sys%' AND TABLE_NAME = @tablename" +
+                                       " WHERE COLUMN_NAME NOT LIKE '\\_\\_sys%' ESCAPE '\\' AND TABLE_NAME = @tablename" +
                                        " ORDER BY ORDINAL_POSITION ASC";
                 cmdUtil.Parameters.AddWithValue("@tablename", unformatdTableName);
 
@@ -305,6 +305,11 @@ namespace Microsoft.Synchronization.Data.SqlServerCe
                 machineId = new Guid(oTmp.ToString());
             }
 
+            if (registryRoot != null)
+            {
+                registryRoot.Close();
+            }
+
             return machineId;
         }
 
@@ -413,9 +418,9 @@ namespace Microsoft.Synchronization.Data.SqlServerCe
                         break;
                     case 12:
                     {
-                        int lo = BitConverter.ToInt32(fullBytes, offset);
-                        int hi = BitConverter.ToInt32(fullBytes, offset + 4);
-                        oReturn = new decimal(lo, hi, 0, (hi < 0), (byte)SqlCeSyncUtil.DecimalScaleOfMoney);
+                        // money is a 64-bit two's-complement count of ten-thousandths
+                        long units = BitConverter.ToInt64(fullBytes, offset);
+                        oReturn = units * new decimal(1, 0, 0, false, (byte)SqlCeSyncUtil.DecimalScaleOfMoney);
                     }
                         break;
                     case 13:
@@ -557,13 +562,9 @@ namespace Microsoft.Synchronization.Data.SqlServerCe
                     case 12:
                     {
                         decimal dec = (decimal)val;
-                        int[] bits = decimal.GetBits(dec);
-                        int low = bits[0];
-                        int high = bits[1];
+                        long units = decimal.ToInt64(dec / new decimal(1, 0, 0, false, (byte)SqlCeSyncUtil.DecimalScaleOfMoney));
 
-                        byte[] money = new byte[8];
-                        BitConverter.GetBytes(low).CopyTo(money, 0);
-                        BitConverter.GetBytes(high).CopyTo(money, 4);
+                        byte[] money = BitConverter.GetBytes(units);
                         length = 8; // MONEY fields are 8 bytes
 
                         return money;
