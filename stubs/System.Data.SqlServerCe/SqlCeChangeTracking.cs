@@ -177,16 +177,12 @@ namespace System.Data.SqlServerCe
                 case "nchar":
                 case "nvarchar":
                     return Encoding.Unicode.GetBytes(Convert.ToString(value));
-                case "numeric":
                 case "money":
+                    // a 64-bit two's-complement count of ten-thousandths
+                    return BitConverter.GetBytes(decimal.ToInt64(Convert.ToDecimal(value, CultureInfo.InvariantCulture) * 10000));
+                case "numeric":
                 {
-                    decimal number = Convert.ToDecimal(value, CultureInfo.InvariantCulture);
-                    if ("money" == dataType)
-                    {
-                        // a 64-bit two's-complement count of ten-thousandths
-                        return BitConverter.GetBytes(decimal.ToInt64(number * 10000));
-                    }
-                    int[] bits = decimal.GetBits(number);
+                    int[] bits = decimal.GetBits(Convert.ToDecimal(value, CultureInfo.InvariantCulture));
                     byte[] bytes = new byte[19];
                     bytes[1] = (byte)(bits[3] >> 16);
                     bytes[2] = (byte)(0 <= bits[3] ? 1 : 0);
