@@ -531,9 +531,9 @@ namespace Microsoft.Synchronization.Data.SqlServerCe
             {
                 // Max Ident length(128) - length(prefix)
                 pkName.Append("PK_").Append(SqlCeSyncUtil.UnformatDatabaseObjectName(table.TableName));
-                if (pkName.Length > 128)
+                if (pkName.Length > SqlCeSyncUtil.CchMaxIdentifier)
                 {
-                    pkName.Remove(128, pkName.Length - 128);
+                    pkName.Remove(SqlCeSyncUtil.CchMaxIdentifier, pkName.Length - SqlCeSyncUtil.CchMaxIdentifier);
                 }
 
                 // Setup for primary key.
@@ -588,9 +588,9 @@ namespace Microsoft.Synchronization.Data.SqlServerCe
                     SqlCeSyncUtil.UnformatDatabaseObjectName(fk.Table.TableName)).
                     Append("_").Append(
                     SqlCeSyncUtil.UnformatDatabaseObjectName(fk.RelatedTable.TableName));
-                if (newFKConstrName.Length > 128)
+                if (newFKConstrName.Length > SqlCeSyncUtil.CchMaxIdentifier)
                 {
-                    newFKConstrName.Remove(128, newFKConstrName.Length - 128);
+                    newFKConstrName.Remove(SqlCeSyncUtil.CchMaxIdentifier, newFKConstrName.Length - SqlCeSyncUtil.CchMaxIdentifier);
                 }
 
                 fk.ConstraintName = newFKConstrName.ToString();
@@ -679,7 +679,7 @@ namespace Microsoft.Synchronization.Data.SqlServerCe
                 CultureInfo.InvariantCulture,
                 "delete from {0} where __sysTName = '{1}' and __sysRK = @RK",
                 "__sysOCSDeletedRows", tableName.Replace("'", "''"));
-            _sqlCeSpuriousDeletesCommand.Parameters.Add("@RK", SqlDbType.VarBinary, 8000);
+            _sqlCeSpuriousDeletesCommand.Parameters.Add("@RK", SqlDbType.VarBinary, SqlCeSyncUtil.MaxRowSize);
             _sqlCeSpuriousDeletesCommand.Prepare();
         }
 
