@@ -678,7 +678,7 @@ namespace Microsoft.Synchronization.Data.SqlServerCe
             _sqlCeSpuriousDeletesCommand.CommandText = string.Format(
                 CultureInfo.InvariantCulture,
                 "delete from {0} where __sysTName = '{1}' and __sysRK = @RK",
-                "__sysOCSDeletedRows", tableName.Replace("'", "''"));
+                SqlCeSyncUtil.sysTableTombstone, tableName.Replace("'", "''"));
             _sqlCeSpuriousDeletesCommand.Parameters.Add("@RK", SqlDbType.VarBinary, SqlCeSyncUtil.MaxRowSize);
             _sqlCeSpuriousDeletesCommand.Prepare();
         }
@@ -2864,7 +2864,7 @@ namespace Microsoft.Synchronization.Data.SqlServerCe
                 cmd.CommandText = string.Format(
                     CultureInfo.InvariantCulture,
                     "SELECT {0} FROM {1} WHERE TableName = @tablename",
-                    anchorType, "__sysSyncArticles");
+                    anchorType, SqlCeSyncUtil.sysTableSyncArticles);
 
                 cmd.Parameters.AddWithValue("@tablename", truncTableName);
                 val = cmd.ExecuteScalar();
@@ -2969,7 +2969,7 @@ namespace Microsoft.Synchronization.Data.SqlServerCe
                     string.Format(
                         CultureInfo.InvariantCulture,
                         "UPDATE {0} SET {1} = @anchor WHERE TableName = @tablename",
-                        "__sysSyncArticles", anchorType);
+                        SqlCeSyncUtil.sysTableSyncArticles, anchorType);
 
                 if ((null != anchor) && !anchor.IsNull())
                 {
@@ -3090,7 +3090,7 @@ namespace Microsoft.Synchronization.Data.SqlServerCe
                 cmd.CommandText = string.Format(
                     CultureInfo.InvariantCulture,
                     "SELECT min(__sysTxBsn) FROM {0} WHERE __sysTxCsn >= {1} AND __sysTxCsn < {2} ",
-                    "__sysTxCommitSequence",
+                    SqlCeSyncUtil.sysTableCommitSequence,
                     lcsn,
                     ecsn);
 
@@ -3135,7 +3135,7 @@ namespace Microsoft.Synchronization.Data.SqlServerCe
                 cmd = CreateTransactionCommand();
                 cmd.CommandText = string.Format(
                         CultureInfo.InvariantCulture,
-                        "select SentAnchor from {0}", "__sysSyncArticles");
+                        "select SentAnchor from {0}", SqlCeSyncUtil.sysTableSyncArticles);
 
                 rdr = cmd.ExecuteReader();
 
