@@ -744,8 +744,8 @@ namespace Microsoft.Synchronization.Data.SqlServerCe
                                 infoSchemaColumn.MaxLength);
                         if (infoSchemaColumn.IsDecimal)
                         {
-                            param.Precision = (byte)infoSchemaColumn.Precision;
-                            param.Scale = (byte)infoSchemaColumn.Scale;
+                            param.Precision = infoSchemaColumn.Precision;
+                            param.Scale = infoSchemaColumn.Scale;
                         }
                     }
                 }
@@ -862,8 +862,8 @@ namespace Microsoft.Synchronization.Data.SqlServerCe
                                 infoSchemaColumn.MaxLength);
                         if (infoSchemaColumn.IsDecimal)
                         {
-                            param.Precision = (byte)infoSchemaColumn.Precision;
-                            param.Scale = (byte)infoSchemaColumn.Scale;
+                            param.Precision = infoSchemaColumn.Precision;
+                            param.Scale = infoSchemaColumn.Scale;
                         }
                     }
                 }
@@ -937,7 +937,7 @@ namespace Microsoft.Synchronization.Data.SqlServerCe
 
             for (int i = 0; i < _rowKeyColumnsCache.Count; i++)
             {
-                string columnParameter = ParameterNameOf(_rowKeyColumnsCache[i].ToString());
+                string columnParameter = ParameterNameOf(_rowKeyColumnsCache[i]);
                 SqlCeInfoSchemaColumn infoSchemaColumn = _tableColumnsCache[columnParameter];
 
                 // Formatted column name.
@@ -964,8 +964,8 @@ namespace Microsoft.Synchronization.Data.SqlServerCe
                                 infoSchemaColumn.MaxLength);
                 if (infoSchemaColumn.IsDecimal)
                 {
-                    param.Precision = (byte)infoSchemaColumn.Precision;
-                    param.Scale = (byte)infoSchemaColumn.Scale;
+                    param.Precision = infoSchemaColumn.Precision;
+                    param.Scale = infoSchemaColumn.Scale;
                 }
             }
 
@@ -1018,7 +1018,7 @@ namespace Microsoft.Synchronization.Data.SqlServerCe
 
             for (int i = 0; i < _rowKeyColumnsCache.Count; i++)
             {
-                string columnParameter = ParameterNameOf(_rowKeyColumnsCache[i].ToString());
+                string columnParameter = ParameterNameOf(_rowKeyColumnsCache[i]);
                 SqlCeInfoSchemaColumn infoSchemaColumn = _tableColumnsCache[columnParameter];
 
 
@@ -1046,8 +1046,8 @@ namespace Microsoft.Synchronization.Data.SqlServerCe
                                 infoSchemaColumn.MaxLength);
                 if (infoSchemaColumn.IsDecimal)
                 {
-                    param.Precision = (byte)infoSchemaColumn.Precision;
-                    param.Scale = (byte)infoSchemaColumn.Scale;
+                    param.Precision = infoSchemaColumn.Precision;
+                    param.Scale = infoSchemaColumn.Scale;
                 }
             }
 
@@ -1515,7 +1515,7 @@ namespace Microsoft.Synchronization.Data.SqlServerCe
 
             for (int i = 0; i < _rowKeyColumnsCache.Count; i++)
             {
-                DataColumn keyColumn = dataRow.Table.Columns[_rowKeyColumnsCache[i].ToString()];
+                DataColumn keyColumn = dataRow.Table.Columns[_rowKeyColumnsCache[i]];
                 if (null != keyColumn)
                 {
                     string columnParameter = ParameterNameOf(keyColumn.ColumnName);
@@ -1528,7 +1528,7 @@ namespace Microsoft.Synchronization.Data.SqlServerCe
                 {
                     throw SyncExpt.MissingPrimaryKeyValue(
                               tableMetadata.TableName,
-                              _rowKeyColumnsCache[i].ToString(),
+                              _rowKeyColumnsCache[i],
                               SyncStage.ApplyingDeletes,
                               "Microsoft SQL Server Compact",
                               "http://www.microsoft.com/sql/editions/compact/default.mspx"
@@ -3200,7 +3200,7 @@ namespace Microsoft.Synchronization.Data.SqlServerCe
             {
                 byte[] tempBytes = null;
                 
-                string columnParameter = ParameterNameOf(_rowKeyColumnsCache[i].ToString());
+                string columnParameter = ParameterNameOf(_rowKeyColumnsCache[i]);
                 int columnIndex = _tableColumnsCache.GetIndex(columnParameter);
 
                 tempBytes = SqlCeSyncUtil.BitConverterGetBytes(_tableColumnsCache[columnIndex].SeDataType, dr[_rowKeyColumnsCache[i]], ref paddingBytes);
@@ -3585,7 +3585,7 @@ namespace Microsoft.Synchronization.Data.SqlServerCe
                     iPackedBytes += 4;
                 }
 
-                string columnParameter = ParameterNameOf(_rowKeyColumnsCache[i].ToString());
+                string columnParameter = ParameterNameOf(_rowKeyColumnsCache[i]);
                 int columnIndex = _tableColumnsCache.GetIndex(columnParameter);
                 int columnOrdinal = _tableColumnsCache[columnIndex].position;
 
@@ -3676,7 +3676,7 @@ namespace Microsoft.Synchronization.Data.SqlServerCe
                         SqlCeCommand selCmd = _sqlCeSelectCommand;
                         for (int i = 0; i < _rowKeyColumnsCache.Count; i++)
                         {
-                            string columnName = _rowKeyColumnsCache[i] as String;
+                            string columnName = _rowKeyColumnsCache[i];
                             string columnParameter = ParameterNameOf(columnName);
                             selCmd.Parameters[columnParameter].Value = DBNull.Value;
                         }
