@@ -3190,32 +3190,32 @@ namespace Microsoft.Synchronization.Data.SqlServerCe
         {
             ArrayList keyValueList = new ArrayList();
 
-            int paddingBytes = 0;
-            int propNum = _rowKeyColumnsCache.Count;
-            keyValueList.Add(BitConverter.GetBytes(propNum));
+            int colWidth = 0;
+            int numKeys = _rowKeyColumnsCache.Count;
+            keyValueList.Add(BitConverter.GetBytes(numKeys));
 
-            int sizeOfBlob = 4; //start above propnum
+            int sizeOfBlob = 4; //start above numKeys
 
-            for (int i = 0; i < propNum; i++)
+            for (int i = 0; i < numKeys; i++)
             {
                 byte[] tempBytes = null;
                 
                 string columnParameter = ParameterNameOf(_rowKeyColumnsCache[i]);
                 int columnIndex = _tableColumnsCache.GetIndex(columnParameter);
 
-                tempBytes = SqlCeSyncUtil.BitConverterGetBytes(_tableColumnsCache[columnIndex].SeDataType, dr[_rowKeyColumnsCache[i]], ref paddingBytes);
+                tempBytes = SqlCeSyncUtil.BitConverterGetBytes(_tableColumnsCache[columnIndex].SeDataType, dr[_rowKeyColumnsCache[i]], ref colWidth);
 
                 // in the case of a rowguid the hidden row guid column length is fixed
                 if (_fRowGuidTracking)
                 {
-                    paddingBytes = 16;
+                    colWidth = 16;
                 }
 
-                keyValueList.Add(BitConverter.GetBytes(paddingBytes));
+                keyValueList.Add(BitConverter.GetBytes(colWidth));
                 sizeOfBlob += 4;
 
                 keyValueList.Add(tempBytes);
-                sizeOfBlob += (paddingBytes); //yes, even if null =0
+                sizeOfBlob += (colWidth); //yes, even if null =0
             }
 
             //loop through appending bytes together into BLOB
